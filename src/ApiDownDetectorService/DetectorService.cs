@@ -41,8 +41,7 @@ namespace ApiDownDetectorService
 
         private static string GetExceptionChainMessages(Exception ex)
         {
-            // Only the first inner exception is appended; deeper causes are dropped.
-            return ex.Message + (ex.InnerException != null ? " " + ex.InnerException.Message : "");
+            return ex.Message + (ex.InnerException != null ? " " + GetExceptionChainMessages(ex.InnerException) : "");
         } 
 
         private async Task<bool> IsAvailable(string url)
