@@ -33,17 +33,11 @@ namespace ApiDownDetectorService.Tests
                 "--Apis:2:Name=Fechada", $"--Apis:2:Url=http://127.0.0.1:{FreePort()}/",
                 "--Smtp:Host=127.0.0.1", $"--Smtp:Port={smtp.Configuration.Port}",
                 "--Smtp:From=monitor@example.com", "--Smtp:To:0=a@example.com", "--Smtp:To:1=b@example.com");
-            try
+            for (int i = 0; i < 300 && smtp.ReceivedEmailCount < 4; i++)
             {
-                for (int i = 0; i < 300 && smtp.ReceivedEmailCount < 4; i++)
-                {
-                    await Task.Delay(100);
-                }
+                await Task.Delay(100);
             }
-            finally
-            {
-                Process.Start("kill", ["-TERM", program.Id.ToString()]).WaitForExit();
-            }
+            Process.Start("kill", ["-TERM", program.Id.ToString()]).WaitForExit();
             bool ended = program.WaitForExit(60000);
             if (!ended)
             {
@@ -54,7 +48,6 @@ namespace ApiDownDetectorService.Tests
             Assert.True(ended && program.ExitCode == 0, output);
             Assert.Contains("Application is shutting down", output);
             var mails = smtp.ReceivedEmail;
-            Assert.True(mails.Length >= 2, output);
             Assert.Equal(["Erro parece estar fora do ar!", "Fechada parece estar fora do ar!"],
                 mails.Select(m => m.Headers["Subject"]).Distinct().Order());
             Assert.All(mails, m =>
