@@ -61,9 +61,14 @@ namespace ApiDownDetectorService.Tests
         public void EndsWithCodeOneWhenASettingCannotBeRead()
         {
             using var program = Start("--PingIntervalMinutes=abc");
+            bool ended = program.WaitForExit(30000);
+            if (!ended)
+            {
+                program.Kill();
+            }
             string output = program.StandardOutput.ReadToEnd();
 
-            Assert.True(program.WaitForExit(30000), output);
+            Assert.True(ended, output);
             Assert.Equal(1, program.ExitCode);
             Assert.Contains("crit:", output);
             Assert.Contains("'abc' at 'PingIntervalMinutes'", output);
