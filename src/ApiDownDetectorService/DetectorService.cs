@@ -88,8 +88,8 @@ namespace ApiDownDetectorService
                 message.To.Add(recipient!);
             }
 
-            message.SubjectEncoding = System.Text.Encoding.UTF32;
-            message.BodyEncoding = System.Text.Encoding.UTF32;
+            message.SubjectEncoding = System.Text.Encoding.UTF8;
+            message.BodyEncoding = System.Text.Encoding.UTF8;
             message.Subject = $"{apiName} parece estar fora do ar!";
             message.Body = message.Subject;
 

@@ -54,6 +54,7 @@ namespace ApiDownDetectorService.Tests
             {
                 Assert.Equal("monitor@example.com", m.FromAddress.Address);
                 Assert.Equal(["a@example.com", "b@example.com"], m.ToAddresses.Select(a => a.Address).Order());
+                Assert.Contains("Content-Type: text/plain; charset=utf-8", m.Data);
             });
         }
 
