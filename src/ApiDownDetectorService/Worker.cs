@@ -10,7 +10,7 @@ namespace ApiDownDetectorService
             try
             {
                 // Falls back to 5 minutes when the setting is absent.
-                long intervalMinutes = _appsettings.GetValue<int>("PingIntervalMinutes", 5);
+                int intervalMinutes = _appsettings.GetValue<int>("PingIntervalMinutes", 5);
 
                 var apis = _appsettings.GetSection("Apis").GetChildren();
                 var smtp = _appsettings.GetSection("Smtp");
