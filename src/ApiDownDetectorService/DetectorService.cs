@@ -12,11 +12,11 @@ namespace ApiDownDetectorService
 
         public async Task PingAll()
         {
-            foreach (var serviceSection in _apis)
+            foreach (var apiSection in _apis)
             {
                 // Endpoints are checked one after another, so each unreachable one can delay the
                 // rest by up to the 30-second client timeout.
-                await Ping(serviceSection["Name"]!, serviceSection["Url"]!);
+                await Ping(apiSection["Name"]!, apiSection["Url"]!);
             }
         }
 
